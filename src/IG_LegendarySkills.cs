@@ -30,6 +30,7 @@ namespace Dordetor.LegendarySkills
     {
         internal const float AbsoluteLimit = 500f;
         private const int LevelsPerTier = 100;
+        internal const int MaximumTier = 5;
         internal const float ReferenceDeathFactor = 0.05f;
         internal const float MaximumFactor = 5f;
         internal readonly SkillLimits DefaultLimits;

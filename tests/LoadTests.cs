@@ -1,0 +1,30 @@
+using System;
+using BepInEx;
+using BepInEx.Bootstrap;
+using Dordetor.LegendarySkills;
+using Xunit;
+
+public class LoadTests
+{
+    [Fact]
+    public void LoadsRegistersKskillsAndUnpatchesOnDestroy()
+    {
+        using (var game = new TestWorld())
+        {
+            Assert.Contains("VeldeVia 0.6.4 loaded.", game.Log);
+            Assert.DoesNotContain("[Warning", game.Log);
+            Assert.Contains("range", Assert.Single(game.Run("kskills status"), l => l.StartsWith("VeldeVia 0.6.4 active=True")));
+        }
+        Assert.False(HarmonyLib.Harmony.HasAnyPatches(VeldeVia.GUID));
+    }
+
+    [Fact]
+    public void RivalProviderKeepsThePluginInert()
+    {
+        Chainloader.PluginInfos["com.dordetor.expandedskills"] = new PluginInfo(new BepInPlugin("com.dordetor.expandedskills", "Expanded", "1.0"));
+        using var game = new TestWorld();
+        Assert.Contains("requires a single skill progression provider", game.Log);
+        Assert.DoesNotContain("loaded.", game.Log);
+        Assert.False(HarmonyLib.Harmony.HasAnyPatches(VeldeVia.GUID));
+    }
+}
