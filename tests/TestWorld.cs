@@ -39,9 +39,11 @@ internal sealed class TestWorld : IDisposable
     }
 
     public Skills Skills => Player.GetSkills();
+    public static BepInEx.Configuration.ConfigFile Config => Chainloader.PluginInfos[Dordetor.LegendarySkills.VeldeVia.GUID].Instance.Config;
     public string Log => File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"));
 
-    public float Level(Skills.SkillType type) => Skills.GetSkillList().First(s => s.m_info.m_skill == type).m_level;
+    public float Level(Skills.SkillType type) => Record(Skills, type).m_level;
+    public static Skills.Skill Record(Skills skills, Skills.SkillType type) => skills.GetSkillList().First(s => s.m_info.m_skill == type);
 
     /// <summary>Types a line into the console and returns what it printed.</summary>
     public List<string> Run(string line)
