@@ -110,6 +110,13 @@ namespace UnityEngine
         /// <summary>The direct child with this name, or null.</summary>
         public Transform Find(string childName) => Children.FirstOrDefault(c => c.name == childName);
 
+        /// <summary>A destroyed object leaves its parent's children.</summary>
+        private protected override void OnDestroyed()
+        {
+            SetParent(null);
+            base.OnDestroyed();
+        }
+
         public void SetAsLastSibling()
         {
             if (parent == null) return;
