@@ -9,7 +9,7 @@ public class SkillRulesTests
     {
         using var game = new TestWorld("[1 - Limits]\nMaximum Level = 150\n");
         game.Run("raiseskill swords -3");
-        game.Skills.RaiseSkill(Swords, 2f);
+        game.Skills.RaiseSkill(Swords, 4f);
         Assert.Equal(-2f, game.Level(Swords));
         game.Run("raiseskill swords 102");
         // Half of the xp from 100 to 101 on the game's curve, 0.5 x 101^1.5 + 0.5.
