@@ -45,7 +45,8 @@ static partial class Program
         while (!quit)
         {
             MonoBehaviour.RunFrame();
-            while (!quit && lines.TryDequeue(out string line)) Console.instance.TryRunCommand(line);
+            // One typed line a frame, as a player types them.
+            if (lines.TryDequeue(out string line)) Console.instance.TryRunCommand(line);
             Thread.Sleep(10);
         }
         Directory.CreateDirectory(Path.GetDirectoryName(save));
