@@ -26,6 +26,12 @@ static partial class Program
         if (Options.ContainsKey("extra-skills")) InstallPlugin("BalrondExtraSkills.dll");
         Chainloader.Start();
 
+        if (Options.ContainsKey("connect"))
+        {
+            string[] address = Option("connect", "127.0.0.1:2456").Split(':');
+            ZNet.SetServerHost(address[0], int.Parse(address[1]), Option("id", ""));
+        }
+        else ZNet.SetServer(Options.ContainsKey("host"), int.Parse(Option("port", "2456")));
         var world = new GameObject("_NetScene");
         world.AddComponent<ZNet>();
         world.AddComponent<ZNetScene>();
