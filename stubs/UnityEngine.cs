@@ -158,7 +158,6 @@ namespace UnityEngine
         /// <summary>Runs one frame: Update on every live behaviour.</summary>
         public static void RunFrame()
         {
-            Time.frameCount++;
             foreach (var behaviour in Live.ToList())
                 if (behaviour) behaviour.Message("Update");
         }
@@ -169,7 +168,6 @@ namespace UnityEngine
         private static readonly Stopwatch Clock = Stopwatch.StartNew();
         public static float unscaledTime => (float)Clock.Elapsed.TotalSeconds;
         public static float realtimeSinceStartup => (float)Clock.Elapsed.TotalSeconds;
-        public static int frameCount { get; internal set; }
     }
 
     public static class Random
@@ -188,7 +186,6 @@ namespace UnityEngine
         public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
         public static float Pow(float f, float p) => (float)Math.Pow(f, p);
         public static float Max(float a, float b) => a > b ? a : b;
-        public static float Min(float a, float b) => a < b ? a : b;
     }
 
     public struct Vector2
@@ -204,7 +201,6 @@ namespace UnityEngine
         public float r, g, b, a;
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new Color(1f, 1f, 1f, 1f);
-        public static Color black => new Color(0f, 0f, 0f, 1f);
         public static Color Lerp(Color a, Color b, float t)
         {
             t = Mathf.Clamp01(t);
