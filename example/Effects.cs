@@ -2,7 +2,6 @@
 // attack with a weapon of a skill, and one craft.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using UnityEngine;
 
@@ -44,8 +43,7 @@ static partial class Program
             return item;
         }
 
-        static string N(float value) => value.ToString("0.###", CultureInfo.InvariantCulture);
-        static string S(Skills.SkillType skill) => skill + " " + N(player.GetSkillFactor(skill));
+        static string S(Skills.SkillType skill) => skill + " " + Number(player.GetSkillFactor(skill));
 
         /// <summary>Bows and crossbows shoot, staffs cast projectiles for eitr (blood magic for health
         /// too), clubs slam the area around, the rest swing.</summary>
@@ -89,48 +87,48 @@ static partial class Program
         {
             var skills = player.GetSkills();
             skills.GetRandomSkillRange(out float min, out float max, Skills.SkillType.Swords);
-            yield return "damage factor (" + S(Skills.SkillType.Swords) + ") " + N(min) + "-" + N(max) + ", a roll " + N(skills.GetRandomSkillFactor(Skills.SkillType.Swords));
+            yield return "damage factor (" + S(Skills.SkillType.Swords) + ") " + Number(min) + "-" + Number(max) + ", a roll " + Number(skills.GetRandomSkillFactor(Skills.SkillType.Swords));
             var staff = Weapon(Skills.SkillType.ElementalMagic);
-            yield return "attack cost: stamina " + N(Cost(Skills.SkillType.Swords, a => a.GetAttackStamina())) + " (" + S(Skills.SkillType.Swords) + "), eitr "
-                + N(staff.m_shared.m_attack.GetAttackEitr(player, staff)) + " (" + S(Skills.SkillType.ElementalMagic) + "), health "
-                + N(Cost(Skills.SkillType.BloodMagic, a => a.GetAttackHealth())) + " (" + S(Skills.SkillType.BloodMagic) + ")";
+            yield return "attack cost: stamina " + Number(Cost(Skills.SkillType.Swords, a => a.GetAttackStamina())) + " (" + S(Skills.SkillType.Swords) + "), eitr "
+                + Number(staff.m_shared.m_attack.GetAttackEitr(player, staff)) + " (" + S(Skills.SkillType.ElementalMagic) + "), health "
+                + Number(Cost(Skills.SkillType.BloodMagic, a => a.GetAttackHealth())) + " (" + S(Skills.SkillType.BloodMagic) + ")";
             var bow = Weapon(Skills.SkillType.Bows);
             var (held, drawn) = (player.m_rightItem, player.m_attackDrawTime);
             (player.m_rightItem, player.m_attackDrawTime) = (bow, 0.5f);
             float draw = player.GetAttackDrawPercentage();
             (player.m_rightItem, player.m_attackDrawTime) = (held, drawn);
-            yield return "bow drawn " + N(draw * 100f) + "% after 0.5 s, draw stamina " + N(bow.GetDrawStaminaDrain()) + "/s (" + S(Skills.SkillType.Bows)
-                + "); staff draw eitr " + N(staff.GetDrawEitrDrain()) + "/s (" + S(Skills.SkillType.ElementalMagic) + "); crossbow reload "
-                + N(Weapon(Skills.SkillType.Crossbows).GetWeaponLoadingTime()) + " s (" + S(Skills.SkillType.Crossbows) + ")";
-            yield return "stamina: dodge " + N(player.GetDodgeStaminaUse()) + " (" + S(Skills.SkillType.Dodge) + "), run " + N(StaminaSpent(player.CheckRun))
-                + "/s (" + S(Skills.SkillType.Run) + "), jump " + N(StaminaSpent(() => player.Jump())) + " (" + S(Skills.SkillType.Jump) + "), swim "
-                + N(StaminaSpent(player.OnSwimming)) + "/s (" + S(Skills.SkillType.Swim) + "), sneak " + N(StaminaSpent(player.OnSneaking)) + "/s ("
-                + S(Skills.SkillType.Sneak) + "), build " + N(player.GetBuildStamina()) + " (" + S(Skills.SkillType.Crafting) + ")";
+            yield return "bow drawn " + Number(draw * 100f) + "% after 0.5 s, draw stamina " + Number(bow.GetDrawStaminaDrain()) + "/s (" + S(Skills.SkillType.Bows)
+                + "); staff draw eitr " + Number(staff.GetDrawEitrDrain()) + "/s (" + S(Skills.SkillType.ElementalMagic) + "); crossbow reload "
+                + Number(Weapon(Skills.SkillType.Crossbows).GetWeaponLoadingTime()) + " s (" + S(Skills.SkillType.Crossbows) + ")";
+            yield return "stamina: dodge " + Number(player.GetDodgeStaminaUse()) + " (" + S(Skills.SkillType.Dodge) + "), run " + Number(StaminaSpent(player.CheckRun))
+                + "/s (" + S(Skills.SkillType.Run) + "), jump " + Number(StaminaSpent(() => player.Jump())) + " (" + S(Skills.SkillType.Jump) + "), swim "
+                + Number(StaminaSpent(player.OnSwimming)) + "/s (" + S(Skills.SkillType.Swim) + "), sneak " + Number(StaminaSpent(player.OnSneaking)) + "/s ("
+                + S(Skills.SkillType.Sneak) + "), build " + Number(player.GetBuildStamina()) + " (" + S(Skills.SkillType.Crafting) + ")";
             player.UpdateStealth();
-            yield return "sneak visibility " + N(player.m_stealthVisibility) + " (" + S(Skills.SkillType.Sneak) + ")";
+            yield return "sneak visibility " + Number(player.m_stealthVisibility) + " (" + S(Skills.SkillType.Sneak) + ")";
 
             var thing = new GameObject("Effects");
             var sadle = thing.AddComponent<Sadle>();
             sadle.m_rider = player;
             sadle.UpdateRiding(1f);
-            yield return "mount stamina " + N(100f - sadle.m_stamina) + "/s (" + S(Skills.SkillType.Ride) + ")";
+            yield return "mount stamina " + Number(100f - sadle.m_stamina) + "/s (" + S(Skills.SkillType.Ride) + ")";
             var fishing = thing.AddComponent<FishingFloat>();
             fishing.m_owner = player;
             fishing.FixedUpdate();
-            yield return "fishing: hook chance " + N(fishing.m_hookChance) + ", reel speed " + N(fishing.m_reelSpeed) + ", pull stamina " + N(fishing.m_pullStamina)
+            yield return "fishing: hook chance " + Number(fishing.m_hookChance) + ", reel speed " + Number(fishing.m_reelSpeed) + ", pull stamina " + Number(fishing.m_pullStamina)
                 + " (" + S(Skills.SkillType.Fishing) + ")";
             var crop = thing.AddComponent<Piece>();
             crop.OnPlaced();
-            yield return "crop: yield " + N(crop.m_yield) + ", growth speed " + N(crop.m_growSpeed) + " (" + S(Skills.SkillType.Farming) + ")";
+            yield return "crop: yield " + Number(crop.m_yield) + ", growth speed " + Number(crop.m_growSpeed) + " (" + S(Skills.SkillType.Farming) + ")";
             var summon = thing.AddComponent<SpawnAbility>();
             summon.m_owner = player;
             for (var spawn = summon.Spawn(); spawn.MoveNext();) { }
             UnityEngine.Object.Destroy(thing);
-            yield return "summon power " + N(summon.m_spawnedPower[0]) + " (" + S(Skills.SkillType.BloodMagic) + ")";
+            yield return "summon power " + Number(summon.m_spawnedPower[0]) + " (" + S(Skills.SkillType.BloodMagic) + ")";
             var shield = new SE_Shield { m_levelUpSkillOnBreak = Skills.SkillType.BloodMagic, m_absorbDamage = 100f, m_absorbDamagePerSkillLevel = 2f };
             float level = skills.GetSkillLevel(Skills.SkillType.BloodMagic);
             shield.SetLevel(1, level);
-            yield return "shield absorbs " + N(shield.m_totalAbsorbDamage) + " (BloodMagic level " + N(level) + ")";
+            yield return "shield absorbs " + Number(shield.m_totalAbsorbDamage) + " (BloodMagic level " + Number(level) + ")";
         }
 
         /// <summary>One attack from full pools; a damage factor above the top of the skill's range is a critical hit.</summary>
@@ -143,8 +141,8 @@ static partial class Program
             while (!attack.IsDone()) attack.Update(0.1f);
             player.GetSkills().GetRandomSkillRange(out float min, out float max, skill);
             return attack.m_attackType + " attack with " + S(skill) + ": damage factor "
-                + string.Join(", ", attack.m_hitFactors.Select(f => N(f) + (f > max + 1e-4f ? " critical" : ""))) + " (range " + N(min) + "-" + N(max)
-                + "), spent stamina " + N(100f - player.m_stamina) + ", eitr " + N(100f - player.m_eitr) + ", health " + N(100f - player.m_health);
+                + string.Join(", ", attack.m_hitFactors.Select(f => Number(f) + (f > max + 1e-4f ? " critical" : ""))) + " (range " + Number(min) + "-" + Number(max)
+                + "), spent stamina " + Number(100f - player.m_stamina) + ", eitr " + Number(100f - player.m_eitr) + ", health " + Number(100f - player.m_health);
         }
 
         /// <summary>One craft; prints what the inventory gained, the extra item included.</summary>

@@ -1,6 +1,5 @@
 // The soft dependency's line: what the stand-in BalrondExtraSkills plugin (loaded with
 // --extra-skills) reads for the character's skill, through Legendary Skills' patches.
-using System.Globalization;
 using BalrondExtraSkills;
 using BalrondExtraSkills.Compatibility;
 using BepInEx.Bootstrap;
@@ -26,6 +25,4 @@ static partial class Program
                 + " of level " + Number(SkillRuntime.SignedFactor(player.GetSkills().GetSkillLevel(skill))));
         });
     }
-
-    static string Number(float value) => value.ToString("0.###", CultureInfo.InvariantCulture);
 }

@@ -65,6 +65,8 @@ static partial class Program
 
     static string Option(string name, string fallback) => Options.TryGetValue(name, out string value) && value != "" ? value : fallback;
 
+    static string Number(float value) => value.ToString("0.###", CultureInfo.InvariantCulture);
+
     static string SavePath() => Path.Combine(Paths.GameRootPath, "characters", player.GetPlayerName() + ".skills");
 
     static void InstallPlugin(string file) =>
@@ -82,8 +84,7 @@ static partial class Program
             float amount = args.Length > 2 ? float.Parse(args[2], CultureInfo.InvariantCulture) : 1f;
             player.GetSkills().RaiseSkill(skill, amount);
             var record = player.GetSkills().GetSkillList().Find(s => s.m_info.m_skill == skill);
-            args.Context.AddString(skill + " " + record.m_level.ToString("0.###", CultureInfo.InvariantCulture)
-                + " bar " + record.GetLevelPercentage().ToString("0.###", CultureInfo.InvariantCulture));
+            args.Context.AddString(skill + " " + Number(record.m_level) + " bar " + Number(record.GetLevelPercentage()));
         });
         new Terminal.ConsoleCommand("die", "- the character dies", args => player.OnDeath());
         new Terminal.ConsoleCommand("config", "[<section>] <key> = <value> - change a setting", args =>

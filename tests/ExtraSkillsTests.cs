@@ -1,7 +1,5 @@
 using BalrondExtraSkills;
 using BalrondExtraSkills.Compatibility;
-using BepInEx.Bootstrap;
-using Dordetor.LegendarySkills;
 using Xunit;
 
 public class ExtraSkillsTests
@@ -23,9 +21,8 @@ public class ExtraSkillsTests
         Assert.False(BalrondSkillSystem.Skills_CheatRaiseSkill_Patch.Prefix(game.Skills, "swords", 1000f));
         Assert.Equal(300f, game.Level(Skills.SkillType.Swords));
 
-        var config = Chainloader.PluginInfos[VeldeVia.GUID].Instance.Config;
-        config["1 - Limits", "Negative Skills"].SetSerializedValue("false");
-        config["4 - Effects and Bonuses", "Extended Factors"].SetSerializedValue("false");
+        TestWorld.Config["1 - Limits", "Negative Skills"].SetSerializedValue("false");
+        TestWorld.Config["4 - Effects and Bonuses", "Extended Factors"].SetSerializedValue("false");
         Assert.False(NegativeSkillsCompat.IsActive);
         Assert.Equal(100f, SkillRuntime.GetLevel(game.Player, Skills.SkillType.Swords, true));
         Assert.Equal(1f, SkillRuntime.SignedFactor(game.Player, Skills.SkillType.Swords));

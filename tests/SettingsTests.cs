@@ -3,13 +3,11 @@ using System.IO;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
-using BepInEx.Configuration;
 using Dordetor.LegendarySkills;
 using Xunit;
 
 public class SettingsTests
 {
-    private static ConfigFile Config => Chainloader.PluginInfos[VeldeVia.GUID].Instance.Config;
     private static string OwnFile => Path.Combine(Paths.ConfigPath, VeldeVia.GUID + ".cfg");
 
     /// <summary>Loads the plugin again in the same game folder, as the next start of the game does.</summary>
@@ -24,8 +22,8 @@ public class SettingsTests
     public void ChangedSettingChangesThePolicyAtOnce()
     {
         using var game = new TestWorld();
-        Config["1 - Limits", "Maximum Level"].BoxedValue = 300f;
-        Config["1 - Limits", "Cap Overrides"].BoxedValue = "swords=-50,450;16050=0,150";
+        TestWorld.Config["1 - Limits", "Maximum Level"].BoxedValue = 300f;
+        TestWorld.Config["1 - Limits", "Cap Overrides"].BoxedValue = "swords=-50,450;16050=0,150";
         Assert.Equal(300f, VeldeVia.Policy.DefaultLimits.Maximum);
         var swords = VeldeVia.Policy.Limits((int)Skills.SkillType.Swords);
         Assert.Equal((-50f, 450f), (swords.Minimum, swords.Maximum));
