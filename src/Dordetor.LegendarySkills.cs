@@ -11,6 +11,9 @@ namespace Dordetor.LegendarySkills
     [BepInPlugin(GUID, Name, Version)]
     [BepInDependency(BalrondSkills, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency(BalrondNegative, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(PreviousDordetor, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(PreviousExpanded, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(Uncapped, BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class VeldeVia : BaseUnityPlugin
     {
         public const string GUID = "com.dordetor.legendaryskills", Name = "VeldeVia", Version = "0.6.4";

@@ -76,7 +76,7 @@ namespace Dordetor.LegendarySkills
         {
             Dictionary<string, string> groups = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-            AddGroup(groups, "Movement", "Run", "Jump", "Swim", "Sneak", "Dodge", "Riding", "Sailing", "Exploration");
+            AddGroup(groups, "Movement", "Run", "Jump", "Swim", "Sneak", "Dodge", "Ride", "Riding", "Sailing", "Exploration");
             AddGroup(groups, "Combat", "Swords", "Knives", "Clubs", "Polearms", "Spears", "Axes",
                 "Bows", "Crossbows", "Unarmed", "Fists", "Blocking", "Slingshots", "Throwing",
                 "Dual Mastery", "DualMastery");

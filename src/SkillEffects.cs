@@ -144,10 +144,10 @@ internal static class SkillEffects {
     private static float Harvest(float baseline, float trained, float factor) => factor < 0f ? Math.Max(baseline * Policy.HarvestFloor, ExtendLerp(baseline, trained, factor)) : Mathf.Lerp(baseline, trained, factor);
     private static float Fish(float baseline, float trained, float factor) => factor < 0f ? Math.Max(baseline * Policy.FishingFloor, ExtendLerp(baseline, trained, factor)) : Mathf.Lerp(baseline, trained, factor);
     /// <summary>
-    /// Replaces the add that follows coefficient × factor. Negative adjustments are scaled by
-    /// NegativeEffect and stop at baseline × SummonFloor. Positive ones are added unchanged.
+    /// Replaces the add that follows coefficient × factor. Negative adjustments, whose factor
+    /// NegativeEffect already scales, stop at baseline × SummonFloor. Positive ones are added unchanged.
     /// </summary>
-    private static float AddSummonFactor(float baseline, float adjustment) => adjustment < 0f ? Math.Max(baseline * Policy.SummonFloor, baseline + adjustment * Policy.NegativeEffect) : baseline + adjustment;
+    private static float AddSummonFactor(float baseline, float adjustment) => adjustment < 0f ? Math.Max(baseline * Policy.SummonFloor, baseline + adjustment) : baseline + adjustment;
 
     private static void ShieldPrefix(SE_Shield __instance, ref float __1)
     {

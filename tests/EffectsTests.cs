@@ -31,7 +31,7 @@ public class EffectsTests
         using var game = new TestWorld();
         var player = game.Player;
         float Spent(System.Action action) { player.m_stamina = 100f; action(); return 100f - player.m_stamina; }
-        foreach (var line in new[] { "raiseskill Run 150", "raiseskill Jump 150", "raiseskill Swords 150", "raiseskill Farming -100" }) game.Run(line);
+        foreach (var line in new[] { "raiseskill Run 150", "raiseskill Jump 150", "raiseskill Swords 150", "raiseskill Farming -100", "raiseskill BloodMagic -50" }) game.Run(line);
         Assert.True(player.GetSkillFactor(Run) > 1f);
         // At 100 the game's own run drain is half of 10 and a jump costs the full 10.
         Assert.True(Spent(player.CheckRun) < 5f);
@@ -42,6 +42,12 @@ public class EffectsTests
         Assert.True(Spent(player.CheckRun) > 10f);
         // Farming -100 would yield nothing; the harvest floor keeps half of the untrained 2.
         Assert.Equal(1f, new GameObject("crop").AddComponent<Piece>().m_yield, 3);
+        // At half the negative effect, -50 takes a quarter off the summon's power of 1, once.
+        TestWorld.Config["4 - Effects and Bonuses", "Negative Effect"].BoxedValue = 0.5f;
+        var summon = new GameObject("summon").AddComponent<SpawnAbility>();
+        summon.m_owner = player;
+        summon.Spawn().MoveNext();
+        Assert.Equal(0.75f, summon.m_spawnedPower[0], 3);
     }
 
     [Fact]

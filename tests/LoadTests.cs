@@ -1,6 +1,5 @@
 using System;
 using BepInEx;
-using BepInEx.Bootstrap;
 using Dordetor.LegendarySkills;
 using Xunit;
 
@@ -21,10 +20,13 @@ public class LoadTests
     [Fact]
     public void RivalProviderKeepsThePluginInert()
     {
-        Chainloader.PluginInfos["com.dordetor.expandedskills"] = new PluginInfo(new BepInPlugin("com.dordetor.expandedskills", "Expanded", "1.0"));
-        using var game = new TestWorld();
+        using var game = new TestWorld(null, "LegendarySkills.Tests.dll");
         Assert.Contains("requires a single skill progression provider", game.Log);
         Assert.DoesNotContain("loaded.", game.Log);
         Assert.False(HarmonyLib.Harmony.HasAnyPatches(VeldeVia.GUID));
     }
 }
+
+/// <summary>A rival provider whose file the loader reaches after the plugin's.</summary>
+[BepInPlugin("dordetor.valheim.unifiedskills.playtest", "Unified", "1.0")]
+public class RivalPlugin : BaseUnityPlugin { }

@@ -77,6 +77,11 @@ public class SkillsWindowTests
         button.onClick.Invoke();
         Assert.Equal(gameOrder, Names(dialog));
         Assert.Equal("Sort: Default", button.GetComponentInChildren<TMP_Text>().text);
+        // Without the override, Ride's group comes from its skill name.
+        TestWorld.Config["7 - Skills Window", "Skill Category Overrides"].BoxedValue = "";
+        game.Run("kskills sort type");
+        dialog.Setup(game.Player);
+        Assert.Equal(new[] { "Ride", "Run", "Swords", "Elemental Magic", "Wood Cutting" }, Names(dialog));
         Object.Destroy(dialog.transform.parent.gameObject);
     }
 }

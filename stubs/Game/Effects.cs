@@ -15,7 +15,7 @@ public partial class Character
     public bool Jump(bool force = false)
     {
         if (!force && !HaveStamina(m_jumpStaminaUsage)) return false;
-        m_lastJumpForce = HaveStamina(m_jumpStaminaUsage) ? m_jumpForce : m_jumpForce * 0.5f;
+        m_lastJumpForce = force && !HaveStamina(m_jumpStaminaUsage) ? m_jumpForce * 0.5f : m_jumpForce;
         OnJump();
         return true;
     }
