@@ -1,7 +1,6 @@
 // The Skills window lines: `skills` opens the window and prints it as the player would see it,
 // `click <label>` presses the window's button whose label starts with that word.
 using System;
-using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using TMPro;
@@ -47,7 +46,7 @@ static partial class Program
             foreach (string bar in new[] { "currentlevel", "levelbar", "levelbar_total" })
             {
                 var guiBar = Utils.FindChild(row, bar).GetComponent<GuiBar>();
-                line += " | " + bar + " " + guiBar.GetValue().ToString("0.###", CultureInfo.InvariantCulture) + " " + guiBar.GetColor();
+                line += " | " + bar + " " + Number(guiBar.GetValue()) + " " + guiBar.GetColor();
             }
             output.AddString(line);
         }

@@ -99,7 +99,7 @@ internal sealed class SkillSettings
         value = null; text = text.Trim();
         try
         {
-            value = type == typeof(string) ? text : type.IsEnum ? Enum.Parse(type, text, true) : Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+            value = TomlTypeConverter.ConvertToValue(text, type);
         }
         catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException) { return false; }
         return !type.IsEnum || Enum.IsDefined(type, value);

@@ -134,6 +134,15 @@ namespace BepInEx.Configuration
         public ConfigDefinition(string section, string key) { Section = section; Key = key; }
     }
 
+    public static class TomlTypeConverter
+    {
+        /// <summary>A value from its text form (numbers in invariant culture, enum names with case ignored); throws when it does not convert.</summary>
+        public static object ConvertToValue(string value, Type valueType) =>
+            valueType == typeof(string) ? value
+            : valueType.IsEnum ? Enum.Parse(valueType, value, true)
+            : Convert.ChangeType(value, valueType, CultureInfo.InvariantCulture);
+    }
+
     public abstract class AcceptableValueBase
     {
         public abstract object Clamp(object value);
@@ -191,10 +200,7 @@ namespace BepInEx.Configuration
         {
             try
             {
-                text = text.Trim();
-                BoxedValue = SettingType == typeof(string) ? text
-                    : SettingType.IsEnum ? Enum.Parse(SettingType, text, true)
-                    : Convert.ChangeType(text, SettingType, CultureInfo.InvariantCulture);
+                BoxedValue = TomlTypeConverter.ConvertToValue(text.Trim(), SettingType);
             }
             catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException || e is InvalidCastException) { }
         }

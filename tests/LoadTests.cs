@@ -1,4 +1,3 @@
-using System;
 using BepInEx;
 using Dordetor.LegendarySkills;
 using Xunit;
