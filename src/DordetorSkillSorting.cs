@@ -325,8 +325,8 @@ namespace Dordetor.LegendarySkills
                 }
 
                 int skillKey = (int)skill.m_info.m_skill;
-                float progress = policy.LevelWithProgress(skillKey, skill.m_level, skill.m_accumulator);
-                (int displayLevel, int tier) = policy.DisplayLevel(skillKey, progress);
+                float currentLevel = policy.LevelWithProgress(skillKey, skill.m_level, skill.m_accumulator);
+                (int displayLevel, int tier) = policy.DisplayLevel(skillKey, currentLevel);
                 bool god = tier == SkillProgression.MaximumTier;
                 // Captured on the first visit only. Later visits must not record an already-tinted
                 // colour as the original.
@@ -337,11 +337,11 @@ namespace Dordetor.LegendarySkills
                 });
                 ApplyGodOutline(label, original.Material, god);
 
-                // Tier 0 is coloured only when progress is negative. Any tier above 4 uses the
+                // Tier 0 is coloured only when the level is negative. Any tier above 4 uses the
                 // fixed god colour.
                 Color? tierColor = tier switch
                 {
-                    0 => progress < 0f ? negative : null,
+                    0 => currentLevel < 0f ? negative : null,
                     1 => extended,
                     2 => bronze,
                     3 => silver,
@@ -408,11 +408,11 @@ namespace Dordetor.LegendarySkills
                     float maxLevel = policy.Limits(skillKey).Maximum;
                     if (tierBar)
                     {
-                        tierBar.SetValue(god ? 1f : SkillProgression.TierProgress(progress, maxLevel, tier));
+                        tierBar.SetValue(god ? 1f : SkillProgression.TierProgress(currentLevel, maxLevel, tier));
                     }
                     if (extendedBar)
                     {
-                        // This bar uses the level from GetSkillLevel instead of the progress value
+                        // This bar uses the level from GetSkillLevel instead of the current level
                         // used by the tier bar.
                         extendedBar.SetValue(god ? 1f : SkillProgression.TierProgress(skills.GetSkillLevel(skill.m_info.m_skill), maxLevel, tier));
                     }

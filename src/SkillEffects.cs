@@ -156,9 +156,9 @@ internal static class SkillEffects {
         if (__1 >= 0f || __instance.m_levelUpSkillOnBreak != Skills.SkillType.BloodMagic || !(__instance.m_absorbDamagePerSkillLevel > 0f)) return;
         // This is the level at which m_absorbDamage + level × m_absorbDamagePerSkillLevel equals
         // ShieldFloor of m_absorbDamage, e.g. 100 absorb, floor 0.25 and 2 per level give -37.5.
-        var minimafied = -__instance.m_absorbDamage * (1f - Policy.ShieldFloor) / __instance.m_absorbDamagePerSkillLevel;
+        var floorLevel = -__instance.m_absorbDamage * (1f - Policy.ShieldFloor) / __instance.m_absorbDamagePerSkillLevel;
         // Both values are negative, so Max keeps the one nearer zero.
-        __1 = Math.Max(minimafied, __1 * Policy.NegativeEffect);
+        __1 = Math.Max(floorLevel, __1 * Policy.NegativeEffect);
     }
 
     private static IEnumerable<CodeInstruction> SignedFactorTranspiler(IEnumerable<CodeInstruction> source, MethodBase __originalMethod)
