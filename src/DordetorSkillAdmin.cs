@@ -68,7 +68,7 @@ namespace Dordetor.LegendarySkills
             if (action == "set" && (string.IsNullOrWhiteSpace(skillName) || string.IsNullOrWhiteSpace(rawLevel))) { terminal.AddString("Usage: kskills set <player> <existing skill ID/name> <level>."); return; }
             // On the host the command runs directly with the local-console requester. No RPC round
             // trip and no admin-list check are needed.
-            if (ZNet.instance.IsServer()) { string local = Dispatch(LocalHostRequester, action, target, skillName, rawLevel); terminal.AddString(local); return; }
+            if (ZNet.instance.IsServer()) { terminal.AddString(Dispatch(LocalHostRequester, action, target, skillName, rawLevel)); return; }
             ZPackage package = new ZPackage(); package.Write(Protocol); package.Write(action); package.Write(target ?? ""); package.Write(skillName ?? ""); package.Write(rawLevel ?? "");
             ZNetPeer server = ZNet.instance.GetServerPeer(); if (server == null) { terminal.AddString("Cannot identify the host connection; no request sent."); return; }
             Send(server.m_uid, AdminRequest, package); terminal.AddString("Requested '" + action + "' from host. Only server-approved admins can use these commands. Await response.");
@@ -95,7 +95,7 @@ namespace Dordetor.LegendarySkills
             if (ZNet.instance == null || !ZNet.instance.IsServer() || ZRoutedRpc.instance == null) return false;
             // The sender must be a currently connected peer; unknown UIDs are denied before any
             // reflection.
-            ZNetPeer peer = System.Linq.Enumerable.FirstOrDefault<ZNetPeer>(ZNet.instance.GetPeers(), p => p.m_uid == sender);
+            ZNetPeer peer = ZNet.instance.GetPeers().FirstOrDefault(p => p.m_uid == sender);
             if (peer == null) return false;
             try
             {
@@ -313,7 +313,7 @@ namespace Dordetor.LegendarySkills
             // The base loss factor. For example, a lower factor of 0.2 and a reduction rate of 0.5
             // give 0.1.
             float tableFactor = skills.m_DeathLowerFactor * Game.m_skillReductionRate;
-            long utcNow = System.DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            long utcNow = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             List<string> details = new List<string> { "Death loss preview for " + SafeName(player) };
             int length = details[0].Length;
             foreach (var entry in entries.OrderBy(entry => (int)entry.Key))

@@ -491,7 +491,7 @@ namespace Dordetor.LegendarySkills
             if (color.HasValue)
             {
                 // The default has to be stored before SetColor overwrites it.
-                LevelColor original = BarColors.GetValue(bar, _ => new LevelColor
+                BarColors.GetValue(bar, _ => new LevelColor
                 {
                     Default = bar.GetColor()
                 });
@@ -631,10 +631,10 @@ namespace Dordetor.LegendarySkills
             }
         }
 
-[HarmonyLib.HarmonyPatch(typeof(SkillsDialog), "Setup", new System.Type[] { typeof(Player) })]
+        [HarmonyPatch(typeof(SkillsDialog), "Setup", new Type[] { typeof(Player) })]
         private static class DialogSetupPatch
         {
-            [HarmonyLib.HarmonyPrefix]
+            [HarmonyPrefix]
             private static void Prefix()
             {
                 // The timer starts only on the outermost entry, so the time covers the whole
@@ -646,7 +646,7 @@ namespace Dordetor.LegendarySkills
                 _skillsDialogDepth++;
             }
 
-            [HarmonyLib.HarmonyPostfix]
+            [HarmonyPostfix]
             private static void Postfix(SkillsDialog __instance, Player player, List<GameObject> ___m_elements)
             {
                 try
@@ -660,8 +660,8 @@ namespace Dordetor.LegendarySkills
                 catch (Exception ex) { WarnOnce("Cannot display the sort button", ex); }
             }
 
-            [HarmonyLib.HarmonyFinalizer]
-            private static System.Exception Finalizer(System.Exception __exception)
+            [HarmonyFinalizer]
+            private static Exception Finalizer(Exception __exception)
             {
                 // The finalizer runs even when Setup throws, so the depth always drops back.
                 // Math.Max keeps it from going below zero, and returning __exception passes any
@@ -682,11 +682,11 @@ namespace Dordetor.LegendarySkills
             }
         }
 
-        [HarmonyLib.HarmonyPatch(typeof(Skills), "GetSkillList")]
+        [HarmonyPatch(typeof(Skills), "GetSkillList")]
         private static class GetSkillListPatch
         {
-            [HarmonyLib.HarmonyPostfix]
-            [HarmonyLib.HarmonyPriority(HarmonyLib.Priority.Last)]
+            [HarmonyPostfix]
+            [HarmonyPriority(Priority.Last)]
             private static void Postfix(ref List<Skills.Skill> __result)
             {
                 // Lists of zero or one entry need no sorting. Outside the dialog the order is left

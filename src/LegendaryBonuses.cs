@@ -160,7 +160,7 @@ internal static class LegendaryCrafting {
     // Otherwise no roll result is spent on a drop.
     if (!inventory.HaveEmptySlot() && !(crafted.m_shared.m_maxStackSize > 1 && inventory.GetAllItems().Any(item => item.m_shared.m_name == crafted.m_shared.m_name && item.m_quality == crafted.m_quality && item.m_worldLevel == crafted.m_worldLevel && item.m_stack < item.m_shared.m_maxStackSize))) return;
     var extra = crafted.Clone(); extra.m_stack = 1; extra.m_equipped = false;
-    if (inventory.AddItem(extra)) player.Message(MessageHud.MessageType.TopLeft, "Legendary craft: +1 " + crafted.m_shared.m_name, 0, null);
+    if (inventory.AddItem(extra)) player.Message(MessageHud.MessageType.TopLeft, "Legendary craft: +1 " + crafted.m_shared.m_name);
   }
 }
 
@@ -172,7 +172,7 @@ internal static class SkillConfigSync {
   internal static bool Received { get; private set; }
   internal static void Tick() {
     var net = ZNet.instance; var rpc = ZRoutedRpc.instance;
-    if (!(bool) net || rpc == null) { if (registered != null) Reset(); return; }
+    if (!net || rpc == null) { if (registered != null) Reset(); return; }
     // The handlers are registered again whenever the routed RPC instance changes, for example on a
     // new session.
     if (!ReferenceEquals(registered, rpc)) { Reset(); rpc.Register<ZPackage>(Request, OnRequest); rpc.Register<ZPackage>(Response, OnResponse); registered = rpc; }
@@ -190,7 +190,7 @@ internal static class SkillConfigSync {
   private static void OnRequest(long sender, ZPackage packet) {
     var net = ZNet.instance;
     // A request is exactly two ints: the wire version and the client's revision.
-    if (!(bool) net || !net.IsServer() || net.GetPeer(sender) == null || packet?.Size() != 8 || packet.ReadInt() != WireVersion) return;
+    if (!net || !net.IsServer() || net.GetPeer(sender) == null || packet?.Size() != 8 || packet.ReadInt() != WireVersion) return;
     int local = packet.ReadInt();
     float now = Time.unscaledTime;
     if (nextResponse.TryGetValue(sender, out float allowed) && now < allowed) return;
@@ -208,7 +208,7 @@ internal static class SkillConfigSync {
   private static void OnResponse(long sender, ZPackage packet) {
     var net = ZNet.instance;
     // The smallest valid response is 9 bytes: two ints plus the bool flag.
-    if (!(bool) net || net.IsServer() || sender == 0L || sender != serverId || net.GetServerPeer()?.m_uid != sender || packet == null || packet.Size() < 9 || packet.Size() > 8192) return;
+    if (!net || net.IsServer() || sender == 0L || sender != serverId || net.GetServerPeer()?.m_uid != sender || packet == null || packet.Size() < 9 || packet.Size() > 8192) return;
     try {
       if (packet.ReadInt() != WireVersion) return;
       int host = packet.ReadInt();

@@ -64,9 +64,9 @@ internal static class SkillEffects {
         var shield = AccessTools.DeclaredMethod(typeof(SE_Shield), nameof(SE_Shield.SetLevel), new[] { typeof(int), typeof(float) });
         if (shield != null) harmony.Patch(shield, prefix: new HarmonyMethod(typeof(SkillEffects), nameof(ShieldPrefix)));
         // Unity's bool conversion also rejects a plugin instance that has been destroyed.
-        if (Chainloader.PluginInfos.TryGetValue("balrond.astafaraios.BalrondExtraSkills", out var deps) && deps.Instance)
+        if (Chainloader.PluginInfos.TryGetValue(VeldeVia.BalrondSkills, out var deps) && deps.Instance)
         {
-            var assembly = deps.Instance!.GetType().Assembly;
+            var assembly = deps.Instance.GetType().Assembly;
             var compat = assembly.GetType("BalrondExtraSkills.Compatibility.NegativeSkillsCompat");
             var active = compat == null ? null : AccessTools.PropertyGetter(compat, "IsActive");
             // The postfix writes a bool result, so the getter is only patched when it returns

@@ -160,7 +160,7 @@ namespace Dordetor.LegendarySkills
         internal (int Level, int Stars) DisplayLevel(int id, float rawLevel)
         {
             if (!IsGodRank(id, rawLevel)) return DisplayLevel(rawLevel);
-            return (GodLevel, 5);
+            return (GodLevel, MaximumTier);
         }
 
         internal static float TierProgress(float rawLevel, float maximum, int stars)
@@ -236,7 +236,7 @@ namespace Dordetor.LegendarySkills
             bool positive = level > 0f;
             // Tiered endpoints use the position within the tier: 250 gives 50, and 200 gives 0,
             // the minimum endpoint.
-            float endpointLevel = positive && PositiveDeath.Tiered ? level % 100f : level;
+            float endpointLevel = positive && PositiveDeath.Tiered ? level % LevelsPerTier : level;
             float minimum, maximum;
             if (positive)
             {
