@@ -19,7 +19,7 @@ namespace Dordetor.LegendarySkills
         public const string GUID = "com.dordetor.legendaryskills", Name = "VeldeVia", Version = "0.6.4";
         private const string LegendaryPurple = "#B58AFF";
         internal const string BalrondSkills = "balrond.astafaraios.BalrondExtraSkills";
-        private const string BalrondNegative = "balrond.astafaraios.BalrondNegativeSkills",
+        internal const string BalrondNegative = "balrond.astafaraios.BalrondNegativeSkills",
             PreviousDordetor = "dordetor.valheim.unifiedskills.playtest", PreviousExpanded = "com.dordetor.expandedskills", Uncapped = "com.koalaking.uncappedskills";
         private Harmony _harmony; private bool _active;
         private SkillSettings settings;

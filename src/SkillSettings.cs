@@ -16,7 +16,7 @@ internal sealed class SkillSettings
     private const string LimitsSection = "1 - Limits", ProgressionSection = "2 - Progression",
         DeathSection = "3 - Death Loss", EffectsSection = "4 - Effects and Bonuses";
     /// <summary>The earlier skill providers whose settings seed a new config file.</summary>
-    private static readonly string[] Previous = { "com.dordetor.expandedskills", "dordetor.valheim.unifiedskills.playtest" };
+    private static readonly string[] Previous = { VeldeVia.PreviousExpanded, VeldeVia.PreviousDordetor };
 
     /// <summary>A band's gain and cost settings in 2 - Progression and its loss settings in 3 - Death Loss.</summary>
     private sealed class Band
